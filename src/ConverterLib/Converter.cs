@@ -372,9 +372,8 @@ namespace ConverterLib
                         }
                         else if (table.Attributes["NAME"].Value.StartsWith("C_UDF_T_"))
                         {
-                            // Only one character follows "C_UDF_T_". For example, C_UDF_T_3 gives
-                            // "3", and C_UDF_T_12 would also give "1".
-                            var number = table.Attributes["NAME"].Value.Substring(8, 1);
+                            // The rest of the name is the number, e.g. C_UDF_T_12 gives "12".
+                            var number = table.Attributes["NAME"].Value.Substring(8);
                             foreach (XmlNode row in table.ChildNodes)
                             {
                                 if (row.Name.Equals("ROW"))
