@@ -42,7 +42,8 @@ namespace System.Data.SqlServerCe
         public void Repair(string connectionString, RepairOption options)
         {
             var cs = connectionString ?? this.connectionString;
-            if (!File.Exists(DataSource(cs))) throw new FileNotFoundException("The database file cannot be found.", DataSource(cs));
+            var path = DataSource(cs);
+            if (!File.Exists(path)) throw new FileNotFoundException("The database file cannot be found.", path);
             using (var connection = new SqliteConnection(cs))
             using (var command = connection.CreateCommand())
             {
