@@ -8,8 +8,8 @@ namespace Converter
 {
     /// <summary>
     /// Console entry point. Converts input.xml and/or input.sdf found next to the executable,
-    /// writing output.sdf and output.xml, then removes the inputs and the unpacked SQL CE native
-    /// libraries.
+    /// writing output.sdf and output.xml, then removes the converted inputs and the unpacked SQL CE
+    /// native libraries.
     /// </summary>
     class Program
     {
@@ -30,6 +30,8 @@ namespace Converter
         };
         
         private static string dir;
+        // Inputs whose conversion failed; DelIn keeps them.
+        private static bool keepXml, keepSdf;
         
         static void Main(string[] args)
         {
@@ -66,6 +68,7 @@ namespace Converter
                     catch (Exception ex)
                     {
                         Log("   - Conversion of input.xml failed: " + ex.Message);
+                        keepXml = true;
                     }
                 }
 
@@ -80,11 +83,12 @@ namespace Converter
                     catch (Exception ex)
                     {
                         Log("   - Conversion of input.sdf failed: " + ex.Message);
+                        keepSdf = true;
                     }
                 }
 
-                // Inputs are deleted even when their conversion failed. The only trace of a
-                // failure is the log.
+                // Only the converted inputs are deleted. An input whose conversion failed stays,
+                // and the log tells why.
                 DelIn();
                 DelLibs();
                 Log("Conversion finished.");
@@ -121,11 +125,11 @@ namespace Converter
 
         private static void DelIn()
         {
-            if (File.Exists(Path.Combine(dir, "input.xml")))
+            if (!keepXml && File.Exists(Path.Combine(dir, "input.xml")))
             {
                 File.Delete(Path.Combine(dir, "input.xml"));
             }
-            if (File.Exists(Path.Combine(dir, "input.sdf")))
+            if (!keepSdf && File.Exists(Path.Combine(dir, "input.sdf")))
             {
                 File.Delete(Path.Combine(dir, "input.sdf"));
             }

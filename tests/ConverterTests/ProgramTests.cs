@@ -61,7 +61,7 @@ namespace ConverterTests
         }
 
         [Fact]
-        public void FailureOfOneInputIsLoggedAndTheOtherConverts()
+        public void FailedInputIsLoggedAndKeptAndTheOtherConverts()
         {
             var dir = Db.NewDir();
             File.WriteAllText(Path.Combine(dir, "input.xml"), Xml);
@@ -71,7 +71,8 @@ namespace ConverterTests
 
             Assert.Contains("Conversion of input.sdf failed", log);
             Assert.True(File.Exists(Path.Combine(dir, "output.sdf")));
-            Assert.False(File.Exists(Path.Combine(dir, "input.sdf")));
+            Assert.False(File.Exists(Path.Combine(dir, "input.xml")));
+            Assert.True(File.Exists(Path.Combine(dir, "input.sdf")));
         }
     }
 }
