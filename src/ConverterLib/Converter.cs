@@ -311,14 +311,12 @@ namespace ConverterLib
                     var udfDA = db.GetAdapter("SELECT * FROM C_UDF_T", null);
                     var udfDT = new DataTable();
                     udfDA.Fill(udfDT);
-                    // Fill then Clear keeps the schema without existing rows, so Update only
-                    // inserts.
-                    udfDT.Clear();
+                    // Fill loads the schema and the existing rows. These stay unchanged, so Update
+                    // only inserts, and CheckPrivateKey numbers new rows after their IDs.
 
                     var labelDA = db.GetAdapter("SELECT * FROM S_LABELS", null);
                     var labelDT = new DataTable();
                     labelDA.Fill(labelDT);
-                    labelDT.Clear();
 
                     var xmlData = new XmlDocument();
                     xmlData.XmlResolver = null;
@@ -332,7 +330,6 @@ namespace ConverterLib
                             var noActionDA = db.GetAdapter("SELECT * FROM " + table.Attributes["NAME"].Value, null);
                             var noActionDT = new DataTable();
                             noActionDA.Fill(noActionDT);
-                            noActionDT.Clear();
 
                             foreach (XmlNode row in table.ChildNodes)
                             {
@@ -438,7 +435,6 @@ namespace ConverterLib
                     var technolDA = db.GetAdapter("SELECT * FROM C_TECHNOL", null);
                     var technolDT = new DataTable();
                     technolDA.Fill(technolDT);
-                    technolDT.Clear();
 
                     var xmlData = new XmlDocument();
                     xmlData.XmlResolver = null;
@@ -487,7 +483,6 @@ namespace ConverterLib
                     var projectsDA = db.GetAdapter("SELECT * FROM S_PROJECTS", null);
                     var projectsDT = new DataTable();
                     projectsDA.Fill(projectsDT);
-                    projectsDT.Clear();
 
                     var prjData = new XmlDocument();
                     prjData.XmlResolver = null;
