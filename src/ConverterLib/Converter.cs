@@ -497,8 +497,8 @@ namespace ConverterLib
                         {
                             if (projectsDT.Columns.Contains(col.Name))
                             {
-                                // An element with no child node throws here.
-                                if (col.FirstChild.Value.Length > 0)
+                                // An element with no child node gives NULL.
+                                if (col.FirstChild != null && col.FirstChild.Value.Length > 0)
                                 {
                                     try
                                     {

@@ -17,7 +17,7 @@ namespace ConverterTests
             File.WriteAllText(Path.Combine(dir, "data.xml"), "<DATA><LOOKUPTABLE NAME=\"C_DEFEKTY\"><ROW ID=\"3\" TEXT=\"hniloba\" /></LOOKUPTABLE>" +
                 "<LOOKUPTABLE NAME=\"C_UDF_T_12\"><ROW UDF_T=\"dvanact\" /></LOOKUPTABLE><LOOKUPTABLE NAME=\"LABELS\"><ROW ID=\"1\" TEXT=\"stitek\" /></LOOKUPTABLE></DATA>");
             File.WriteAllText(Path.Combine(dir, "tree_work.xml"), "<DATA><LOOKUPTABLE NAME=\"C_TECHNOL\"><ROW ID=\"1\" TEXT=\"rez\" /></LOOKUPTABLE></DATA>");
-            File.WriteAllText(Path.Combine(dir, "projects.xml"), "<PROJECTS><PROJECT MESTO_ID=\"42\"><NAME>Park</NAME></PROJECT></PROJECTS>");
+            File.WriteAllText(Path.Combine(dir, "projects.xml"), "<PROJECTS><PROJECT MESTO_ID=\"42\"><NAME>Park</NAME></PROJECT><PROJECT MESTO_ID=\"43\"><NAME /></PROJECT></PROJECTS>");
 
             ConverterLib.Converter.UpdateDB(sdf);
 
@@ -27,7 +27,7 @@ namespace ConverterTests
             Assert.Equal("0,1,jedna|1,12,dvanact", Db.Rows(sdf, "SELECT ID, NUMBER, TEXT FROM C_UDF_T ORDER BY ID"));
             Assert.Equal("stitek", Db.Rows(sdf, "SELECT TEXT FROM S_LABELS"));
             Assert.Equal("rez", Db.Rows(sdf, "SELECT TEXT FROM C_TECHNOL"));
-            Assert.Equal("42,Park", Db.Rows(sdf, "SELECT MESTO_ID, NAME FROM S_PROJECTS"));
+            Assert.Equal("42,Park|43,NULL", Db.Rows(sdf, "SELECT MESTO_ID, NAME FROM S_PROJECTS ORDER BY ID"));
             Assert.False(File.Exists(sdf + ".backup"));
             Assert.False(Directory.Exists(Path.Combine(ConverterLib.Common.GetUserDataDir(), "temp")));
         }
