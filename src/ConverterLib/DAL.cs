@@ -4,6 +4,7 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlServerCe;
 using System.IO;
+using System.Linq;
     
 namespace ConverterLib
 {
@@ -59,7 +60,9 @@ namespace ConverterLib
                 var newParams = new string[parameters.Keys.Count];
                 int i = 0;
 
-                foreach (string parameterName in parameters.Keys)
+                // Keys name the placeholder they fill ("1" fills {1}), so they are taken in that
+                // order and not in the order the dictionary gives.
+                foreach (string parameterName in parameters.Keys.Cast<string>().OrderBy(key => int.Parse(key)))
                 {
                     newParams[i] = ParameterPlaceholder(parameterName);
                     command.Parameters.Add(GetParameter(parameterName, parameters[parameterName]));
