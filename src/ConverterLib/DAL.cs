@@ -118,15 +118,21 @@ namespace ConverterLib
             var command = GetCommand(commandText, parameters);
             command.Connection = connection;
             connection.Open();
-            // CloseConnection closes the shared connection when the reader is closed. KeyInfo adds
-            // the key metadata used by the table.
-            var reader = command.ExecuteReader(CommandBehavior.CloseConnection | CommandBehavior.KeyInfo);
-
             var table = new DataTable();
-            table.Load(reader);
-            reader.Close();
-            reader.Dispose();
-            command.Dispose();
+            try
+            {
+                // CloseConnection closes the shared connection when the reader is closed. KeyInfo
+                // adds the key metadata used by the table.
+                using (var reader = command.ExecuteReader(CommandBehavior.CloseConnection | CommandBehavior.KeyInfo))
+                {
+                    table.Load(reader);
+                }
+            }
+            finally
+            {
+                connection.Close();
+                command.Dispose();
+            }
 
             return table;
         }
@@ -138,10 +144,17 @@ namespace ConverterLib
             var command = GetCommand(commandText, parameters);
             command.Connection = connection;
             connection.Open();
-            object value = command.ExecuteScalar();
-            // po vykonani je nutne command zavrit
-            connection.Close();
-            command.Dispose();
+            object value;
+            try
+            {
+                value = command.ExecuteScalar();
+            }
+            finally
+            {
+                // po vykonani je nutne command zavrit
+                connection.Close();
+                command.Dispose();
+            }
 
             return value;
         }
@@ -153,9 +166,16 @@ namespace ConverterLib
             command.Connection = connection;
 
             connection.Open();
-            int rows = command.ExecuteNonQuery();
-            connection.Close();
-            command.Dispose();
+            int rows;
+            try
+            {
+                rows = command.ExecuteNonQuery();
+            }
+            finally
+            {
+                connection.Close();
+                command.Dispose();
+            }
 
             return rows;
         }
@@ -166,12 +186,19 @@ namespace ConverterLib
             var command = GetCommand(commandText, parameters);
             command.Connection = connection;
             connection.Open();
-            var reader = command.ExecuteReader(CommandBehavior.CloseConnection | CommandBehavior.KeyInfo);
-
-            var table = reader.GetSchemaTable();
-            reader.Close();
-            reader.Dispose();
-            command.Dispose();
+            DataTable table;
+            try
+            {
+                using (var reader = command.ExecuteReader(CommandBehavior.CloseConnection | CommandBehavior.KeyInfo))
+                {
+                    table = reader.GetSchemaTable();
+                }
+            }
+            finally
+            {
+                connection.Close();
+                command.Dispose();
+            }
 
             return table;
         }
