@@ -39,11 +39,12 @@ namespace ConverterLib
         {
             string cs = "Data Source = " + inputFile;
 
-            var engine = new SqlCeEngine(cs);
             // Repairs the input file in place before reading, so the input is modified even by an
             // export.
-            engine.Repair(null, RepairOption.RecoverCorruptedRows);
-            engine.Dispose();
+            using (var engine = new SqlCeEngine(cs))
+            {
+                engine.Repair(null, RepairOption.RecoverCorruptedRows);
+            }
 
             // The .log file with the same base name next to the input is removed.
             var logFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(inputFile)), Path.GetFileNameWithoutExtension(inputFile) + ".log");
@@ -218,6 +219,7 @@ namespace ConverterLib
                                     // IDs are filled before the insert, because rows whose ID
                                     // attribute was absent or empty have NULL there.
                                     if (dt.Rows.Count > 0) da.Update(CheckPrivateKey(dt));
+                                    da.Dispose();
                                 }
                             }
                         }
@@ -476,6 +478,7 @@ namespace ConverterLib
                     }
 
                     technolDA.Update(CheckPrivateKey(technolDT));
+                    technolDA.Dispose();
                 }
 
                 if (File.Exists(path + "\\projects.xml"))
@@ -518,6 +521,7 @@ namespace ConverterLib
                     }
 
                     projectsDA.Update(CheckPrivateKey(projectsDT));
+                    projectsDA.Dispose();
                 }
             }
         }
